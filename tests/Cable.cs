@@ -53,11 +53,11 @@ namespace Communication_Protocol.Tests
         /// <summary>Reads one request frame of requestLength bytes on the far end, then writes reply.</summary>
         internal Task Answer(int requestLength, byte[] reply)
         {
-            SerialPort port = FarPort;
+            _ = FarPort; // open before the request is sent
             return Task.Run(() =>
             {
                 Read(requestLength);
-                port.Write(reply, 0, reply.Length);
+                Write(reply);
             });
         }
 
