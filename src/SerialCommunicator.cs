@@ -256,7 +256,7 @@ namespace Communication_Protocol
             packet = new COMM_PACKET();
 
             // 1024 bytes is enough because len is a byte and a frame cannot exceed 255 bytes.
-            byte[] Payload = new byte[1024];
+            byte[] frame = new byte[1024];
             UInt16 crcToCompare = 0;
 
             int received = 0;
@@ -272,7 +272,7 @@ namespace Communication_Protocol
             {
                 try
                 {
-                    received += serialPort.Read(Payload, received, Marshal.SizeOf(packet.head) - received);
+                    received += serialPort.Read(frame, received, Marshal.SizeOf(packet.head) - received);
 
                 }
                 catch
@@ -281,7 +281,7 @@ namespace Communication_Protocol
                 }
             } while (received < Marshal.SizeOf(packet.head));
 
-            packet.head = (COMM_HEAD)RawDeserialize(Payload, 0, typeof(COMM_HEAD));
+            packet.head = (COMM_HEAD)RawDeserialize(frame, 0, typeof(COMM_HEAD));
 
             if (packet.head.soh != 0x01)
                 return COMM_Result.COMM_FORMAT_ERR;
@@ -298,7 +298,7 @@ namespace Communication_Protocol
                 {
                     try
                     {
-                        received += serialPort.Read(Payload, Marshal.SizeOf(packet.head) + received, packet.head.len - Marshal.SizeOf(packet.head) - Marshal.SizeOf(packet.tail) - received);
+                        received += serialPort.Read(frame, Marshal.SizeOf(packet.head) + received, packet.head.len - Marshal.SizeOf(packet.head) - Marshal.SizeOf(packet.tail) - received);
                     }
                     catch
                     {
@@ -315,7 +315,7 @@ namespace Communication_Protocol
             {
                 try
                 {
-                    received += serialPort.Read(Payload, packet.head.len - Marshal.SizeOf(packet.tail) + received, Marshal.SizeOf(packet.tail) - received);
+                    received += serialPort.Read(frame, packet.head.len - Marshal.SizeOf(packet.tail) + received, Marshal.SizeOf(packet.tail) - received);
                 }
                 catch
                 {
@@ -323,7 +323,7 @@ namespace Communication_Protocol
                 }
             } while (received < Marshal.SizeOf(packet.tail));
 
-            packet.tail = (COMM_TAIL)RawDeserialize(Payload, packet.head.len - Marshal.SizeOf(packet.tail), typeof(COMM_TAIL));
+            packet.tail = (COMM_TAIL)RawDeserialize(frame, packet.head.len - Marshal.SizeOf(packet.tail), typeof(COMM_TAIL));
 
             if (packet.tail.etx != 0x03)
                 return COMM_Result.COMM_FORMAT_ERR;
@@ -333,7 +333,7 @@ namespace Communication_Protocol
             // 3 is the tail size, so the CRC covers head plus payload, matching CompChecksum on
             // the send side.
             datatocompare = new byte[packet.head.len - 3];
-            System.Array.Copy(Payload, datatocompare, datatocompare.Length);
+            System.Array.Copy(frame, datatocompare, datatocompare.Length);
             crcToCompare = CompChecksum(datatocompare, (ushort)datatocompare.Length);
             if (crcToCompare != packet.tail.crc)
                 return COMM_Result.COMM_CRC_ERR;
@@ -341,7 +341,7 @@ namespace Communication_Protocol
             if (packet.head.len > Marshal.SizeOf(packet.head) + Marshal.SizeOf(packet.tail))
             {
                 packet.payload = new byte[packet.head.len - Marshal.SizeOf(packet.head) - Marshal.SizeOf(packet.tail)];
-                System.Array.Copy(Payload, Marshal.SizeOf(packet.head), packet.payload, 0, packet.payload.Length);
+                System.Array.Copy(frame, Marshal.SizeOf(packet.head), packet.payload, 0, packet.payload.Length);
             }
             else
                 packet.payload = null;
