@@ -330,9 +330,8 @@ namespace Communication_Protocol
 
 
             byte[] datatocompare;
-            // 3 is the tail size, so the CRC covers head plus payload, matching CompChecksum on
-            // the send side.
-            datatocompare = new byte[packet.head.len - 3];
+            // The CRC covers head plus payload, matching CompChecksum on the send side.
+            datatocompare = new byte[packet.head.len - Marshal.SizeOf(packet.tail)];
             System.Array.Copy(frame, datatocompare, datatocompare.Length);
             crcToCompare = CompChecksum(datatocompare, (ushort)datatocompare.Length);
             if (crcToCompare != packet.tail.crc)
