@@ -191,7 +191,6 @@ namespace Communication_Protocol
         {
             COMM_PACKET packet = new COMM_PACKET();
             byte[] serialized;
-            UInt16 crc = 0;
 
             if (!serialPort.IsOpen)
                 return COMM_Result.COMM_ERR;
@@ -220,8 +219,7 @@ namespace Communication_Protocol
             byte[] datatosend;
             datatosend = new byte[packet.head.len - Marshal.SizeOf(packet.tail)];
             System.Array.Copy(serialized, datatosend, datatosend.Length);
-            crc = CompChecksum(datatosend, (ushort)datatosend.Length);
-            packet.tail.crc = crc;
+            packet.tail.crc = CompChecksum(datatosend, (ushort)datatosend.Length);
 
             // Rewrites the tail so the computed CRC replaces the placeholder in the frame.
             System.Array.Copy(RawSerialize(packet.tail), 0, serialized, serialized.Length - Marshal.SizeOf(packet.tail), Marshal.SizeOf(packet.tail));
